@@ -187,15 +187,14 @@ namespace Guru.NotificationUnleashed.Plugins
         }
 
         /// <summary>
-        /// Runs the query once with a random Guid in place of "{RecordId}", only to prove it
+        /// Runs the query once, formatted as for a record with a random Guid, only to prove it
         /// executes; the result count is ignored.
         /// </summary>
         internal static bool TryQuery(ITracingService trace, IOrganizationService service, string internalQuery)
         {
             try
             {
-                var testGuid = Guid.NewGuid().ToString();
-                var testQuery = internalQuery.Replace("{RecordId}", testGuid);
+                var testQuery = FormatQueryForRecord(internalQuery, Guid.NewGuid());
 
                 trace.Trace("attemptting to execute: '{0}'", testQuery);
                 var fetch = new FetchExpression(testQuery);
