@@ -105,10 +105,8 @@ namespace Guru.NotificationUnleashed.Plugins
         /// </summary>
         private static string FormatQueryForRecord(string query, Guid recordId)
         {
-            var formatted = query.Replace("{TODAY}", DateTime.Now.ToString("yyyy-MM-dd"))
+            return query.Replace("{TODAY}", DateTime.Now.ToString("yyyy-MM-dd"))
                                             .Replace("{RecordId}", recordId.ToString());
-
-            return formatted;
         }
 
         /// <summary>
@@ -200,7 +198,7 @@ namespace Guru.NotificationUnleashed.Plugins
                 var fetch = new FetchExpression(testQuery);
                 trace.Trace("(service == null) == {0}", service == null);
 
-                var records = service.RetrieveMultiple(fetch);
+                service.RetrieveMultiple(fetch);
 
                 trace.Trace("Executed fetch successfully");
 
