@@ -5,12 +5,12 @@ using Microsoft.Xrm.Sdk;
 
 var context = FakeDataverse.New();
 
-// 1. A few records of one record type.
+// A few records of one record type.
 var ada = new Entity("contact") { Id = Guid.NewGuid(), ["firstname"] = "Ada", ["lastname"] = "Lovelace" };
 var bob = new Entity("contact") { Id = Guid.NewGuid(), ["firstname"] = "Bob", ["lastname"] = "Builder" };
 context.Initialize(new[] { ada, bob });
 
-// 2. Save notification queries; ValidateNotificationQuery narrows each to one record or rejects it.
+// Save notification queries; ValidateNotificationQuery narrows each to one record or rejects it.
 void Save(string text, string query, int? level)
 {
     var target = new Entity("guru_notificationquery")
@@ -36,7 +36,7 @@ Save("Check the first name", "<fetch><entity name='contact'><filter><condition a
 Save("Account on hold", "<fetch><entity name='contact'><filter><condition attribute='lastname' operator='eq' value='Babbage'/></filter></entity></fetch>", 770170002);
 Save("Wrong record type", "<fetch><entity name='account'/></fetch>", 770170002);
 
-// 3. The custom action RetrieveNotificationsForRecordAction, for each record.
+// The custom action RetrieveNotificationsForRecordAction, for each record.
 foreach (var record in new[] { ada, bob })
 {
     Console.WriteLine($"{record["firstname"]} {record["lastname"]}: {FakeDataverse.RetrieveNotifications(context, record.ToEntityReference())}");
